@@ -1,0 +1,12 @@
+/// <summary>
+/// One entry in ProductWebComponents.ComponentList, sent out with the licence summary.
+/// </summary>
+public class Component
+{
+    public string Id { get; set; }
+    public string ButtonName { get; set; }
+    public string SummaryInfo { get; set; }
+    public string InstanceId { get; set; }
+    public string Name { get; set; }
+    public string Url { get; set; }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Sellevan.Logging.Abstractions
+{
+	public	enum	SinkConditionType
+	{
+		/// <summary>
+		/// Values are implicit, from 0 to 4, so reordering changes them. Seq matches the SeqSink
+		/// property.
+		/// </summary>
+		Console,
+		File,
+		CrestronConsole,
+		Elasticsearch,
+		Seq
+	}
+}
