@@ -21,7 +21,7 @@ namespace BaseComponent
 			_httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
 			_log = log ?? throw new ArgumentNullException(nameof(log));
 			_compressedFileExtractor = compressedFileExtractor ?? throw new ArgumentNullException(nameof(compressedFileExtractor));
-			_componentUrl = componentUrl;
+			_componentUrl = componentUrl?.TrimEnd('/'); // the URLs below add the "/"
 		}
         /// <summary>
         /// Asynchronously retrieves the version information from a component update.

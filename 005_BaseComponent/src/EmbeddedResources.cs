@@ -151,7 +151,7 @@ namespace BaseComponent
                     string filePath = Path.Combine(outputDir, entry.FullName);
 
                     // Special handling for empty directories which are represented as resources ending with '/'
-                    if (entry.Length == 0)
+                    if (entry.FullName.EndsWith("/"))
                     {
                         Directory.CreateDirectory(filePath);
                         continue;

@@ -48,7 +48,7 @@ namespace BaseComponent
             response.SetStatusCode(200);
             response.SetContentType("application/json");
             response.SetContent(JsonConvert.SerializeObject(new JsendResponse {
-                Status = ApiStatus.Success,
+                Status = ApiStatus.success,
                 Data = responseObject
             }, Formatting.Indented));
         }
