@@ -208,4 +208,28 @@ namespace Sellevan.AlarmClock.Engine.Model
         /// </summary>
         public bool Ok { get; set; } = true;
     }
+
+    /// <summary>
+    /// Only Running keeps an end time when the state is tidied.
+    /// </summary>
+    public enum TimerState
+    {
+        Idle,
+        Running,
+        Cancelled,
+        Expired
+    }
+
+    /// <summary>
+    /// Kinds of history entry the clock records.
+    /// </summary>
+    public enum HistoryKind
+    {
+        Alarm,
+        Timer,
+        Delay,
+        Missed,
+        Skipped,
+        Test
+    }
 }
