@@ -144,8 +144,8 @@ UpdatedAt TEXT
                 {"@Sku", licence.Sku ?? string.Empty},
                 {"@Domain", licence.Domain ?? string.Empty},
                 {"@Hash", licence.Hash ?? string.Empty},
-                {"@CreatedAt", licence.CreatedAt.ToString(DateFormat)},
-                {"@UpdatedAt", licence.UpdatedAt.ToString(DateFormat)}
+                {"@CreatedAt", licence.CreatedAt.ToUniversalTime().ToString(DateFormat)},
+                {"@UpdatedAt", licence.UpdatedAt.ToUniversalTime().ToString(DateFormat)}
             };
         }
 

@@ -8,7 +8,10 @@ namespace Sellevan.Licencing.Common {
     public enum CheckInFullRequestType {
         MagicKey,
         ServerRequest,
-        Failed
+        Failed,
+        NullId = MagicKey,
+        WooServer = ServerRequest,
+        DbError = Failed
     }
 
     public class CheckInFullResult {
