@@ -1,7 +1,7 @@
 using System;
 using Sellevan.Licencing.Common.Models;
 using System.IO;
-using Sellevan.BaseComponent;
+using BaseComponent;
 using Sellevan.Core.IO;
 using Sellevan.Core.Utils;
 using Sellevan.Cws;
@@ -10,7 +10,6 @@ using Sellevan.FileSystem.Abstractions;
 using Sellevan.FileSystem.Crestron.Core;
 using Sellevan.Logging.Abstractions;
 using Sellevan.LicencingServer.Client;
-using WelvoLio;
 using WelvoLio.ViewModels;
 using Newtonsoft.Json;
 
