@@ -297,7 +297,7 @@ namespace Pyng.Library
                     string normalised = Loose.Normalise(status);
                     if (!string.IsNullOrEmpty(normalised) && normalised != "success" && normalised != "ok")
                     {
-                        return Failed(result, PyngFailure.Api, string.IsNullOrEmpty(result.ErrorMessage) ? "the API answered status '" + status + "'" : result.ErrorMessage);
+                        return Failed(result, PyngFailure.Rejected, string.IsNullOrEmpty(result.ErrorMessage) ? "the API answered status '" + status + "'" : result.ErrorMessage);
                     }
                     result.Ok = true;
                     result.Data = true;
