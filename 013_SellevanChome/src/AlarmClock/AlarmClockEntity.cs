@@ -27,6 +27,7 @@ using Sellevan.Chome.AlarmClock.Ui;
 using Sellevan.Crestron.Cws;
 using Sellevan.Chome.Health;
 using Sellevan.Logging.Abstractions;
+using EventLogEntry = Sellevan.Chome.AlarmClock.Commissioning.EventLogEntry;
 
 namespace Sellevan.Chome.AlarmClock
 {
@@ -2029,7 +2030,7 @@ namespace Sellevan.Chome.AlarmClock
             return ManifestValue("DriverVersion");
         }
 
-        private const string RoutePrefix = "SELLEVAN.AlarmClock/2/";
+        internal const string RoutePrefix = "SELLEVAN.AlarmClock/2/";
 
         /// <summary>
         /// Reads a value from the driver manifest embedded in the assembly, or "unknown".

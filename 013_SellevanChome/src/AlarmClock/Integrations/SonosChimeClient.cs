@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
+using Crestron.SimplSharp;
 using Sellevan.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 
@@ -50,9 +51,11 @@ namespace Sellevan.Chome.AlarmClock.Integrations
     {
         /// <summary>
         /// The list is read from this URL, and a play posts to it with "/{id}" added, for example
-        /// ".../play/3".
+        /// ".../play/3". The driver serves on this processor's CWS port.
         /// </summary>
-        private const string BaseUrl = "http://127.0.0.1/cws/LCDSONOS/play";
+        private static readonly string BaseUrl = "http://127.0.0.1:" + CrestronEthernetHelper.GetEthernetParameter(
+            CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_CWS_PORT,
+            CrestronEthernetHelper.GetAdapterdIdForSpecifiedAdapterType(EthernetAdapterType.EthernetLANAdapter)) + "/cws/LCDSONOS/play";
         private static readonly TimeSpan ListTimeout = TimeSpan.FromSeconds(5);
         /// <summary>
         /// A play waits up to 35 s for its reply, far longer than a list read.
