@@ -129,10 +129,11 @@ namespace Sellevan.Crestron.Cws
                     }
                     else
                     {
-                        // Replace removes every occurrence of the CWS path, not just the leading
-                        // one, so a route segment equal to that path is removed as well. With path
-                        // "api", "/api/rooms/1/" becomes "rooms/1".
-                        string requestPath = args.Context.Request.Path.Replace(_cwsPath, "").Trim(('/'));
+                        // Only the leading CWS path is removed, so a route segment equal to that
+                        // path stays. With path "api", "/api/rooms/api/" becomes "rooms/api".
+                        string requestPath = args.Context.Request.Path.TrimStart('/');
+                        if (requestPath.StartsWith(_cwsPath.Trim('/'))) requestPath = requestPath.Substring(_cwsPath.Trim('/').Length);
+                        requestPath = requestPath.Trim(('/'));
                         _log.Event(LogEventLevel.Information, "RequestPath: " + requestPath);
 
                         foreach (RouteHandler handler in _routeHandlers)
@@ -141,7 +142,6 @@ namespace Sellevan.Crestron.Cws
                             _log.Event(LogEventLevel.Information, $"Handler regex: {handler.RoutePattern}");
                             System.Text.RegularExpressions.Match match = handler.RoutePattern.Match(requestPath);
 
-                            // When no pattern matches, the loop ends without writing any response.
                             if (match.Success)
                             {
                                 _log.Event(LogEventLevel.Information, "Route Match Found");
@@ -158,14 +158,16 @@ namespace Sellevan.Crestron.Cws
                                 return;
                             }
                         }
+                        // No pattern matched: the client gets a not-found page instead of waiting.
+                        HandleError(args.Context, 404, "Not Found", System.Net.WebUtility.HtmlEncode(requestPath) + " not found");
                     }
                    
                 }
                 catch (Exception ex)
                 {
-                    // Message and stack trace are HTML-encoded because they are placed inside an
-                    // HTML error page.
-                    HandleError(args.Context, 500, "Server Error", string.Format("{0}<BR>{1}", System.Net.WebUtility.HtmlEncode(ex.Message), System.Net.WebUtility.HtmlEncode(ex.StackTrace)));
+                    // The details go to the log only; the client gets a plain error page.
+                    _log.Exception(ex, "Request failed: " + args.Context.Request.Path);
+                    HandleError(args.Context, 500, "Server Error", "The request could not be completed.");
                 }
             };
 

@@ -38,7 +38,9 @@ namespace Sellevan.Crestron.Cws
 
         public void Error(Exception exception)
         {
-            HandleError(_httpCwsContext, 500, "Server Error", string.Format("{0}<BR>{1}", System.Net.WebUtility.HtmlEncode(exception.Message), System.Net.WebUtility.HtmlEncode(exception.StackTrace)));
+            // The details go to the processor error log only; the client gets a plain error page.
+            ErrorLog.Error("[SELLEVAN CWS] Request failed: " + exception);
+            HandleError(_httpCwsContext, 500, "Server Error", "The request could not be completed.");
         }
 
         public void UnsupportedMethodError(string method)
@@ -66,9 +68,7 @@ namespace Sellevan.Crestron.Cws
             // response.
             using (Stream stream = _httpCwsContext.Response.OutputStream)
             {
-                // The offset and length parameters are not used; the whole array is always written
-                // from index 0.
-                stream.Write(fileBytes, 0, fileBytes.Length);
+                stream.Write(fileBytes, i, fileBytesLength);
 
             }
         }

@@ -73,9 +73,12 @@ namespace AlarmClock.Tests.P007
         public async Task UnmatchedPathCallsNoHandler()
         {
             var reply = await Loopback.Http.GetAsync(_cws.BaseUrlIp + "items/1/more");
+            // The server takes routes in any case, the controller's patterns do not: a not-found page.
+            var upper = await Loopback.Http.GetAsync(_cws.BaseUrlIp + "ITEMS/1");
 
             Assert.Equal(0, _calls);
             Assert.False(reply.IsSuccessStatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, upper.StatusCode);
         }
 
         [Fact]
@@ -95,7 +98,7 @@ namespace AlarmClock.Tests.P007
             var reply = await Loopback.Http.GetAsync(_cws.BaseUrlIp + "boom");
 
             Assert.Equal(HttpStatusCode.InternalServerError, reply.StatusCode);
-            Assert.StartsWith("<H1>Error 500 <span>Server Error</span></H1><P>bad &lt;thing&gt;<BR>", await reply.Content.ReadAsStringAsync());
+            Assert.Equal("<H1>Error 500 <span>Server Error</span></H1><P>The request could not be completed.</P>", await reply.Content.ReadAsStringAsync());
             Assert.False(reply.Headers.Contains("Access-Control-Allow-Origin"));
         }
     }
