@@ -31,18 +31,19 @@ namespace BaseComponent
         public async Task<ComponentVersionInfo> GetVersionAsync(string componentName)
 		{
 			var url = _componentUrl + "/" + componentName + ".version.json";
-			var request = new HttpRequestMessage { RequestUri = new Uri(url), Method = HttpMethod.Get };
-			
 			try
             {
-				var response = await _httpClient.SendAsync(request);
-				if (!response.IsSuccessStatusCode)
+				using (var request = new HttpRequestMessage { RequestUri = new Uri(url), Method = HttpMethod.Get })
+				using (var response = await _httpClient.SendAsync(request))
 				{
-					return null;
-				}
+					if (!response.IsSuccessStatusCode)
+					{
+						return null;
+					}
 
-				var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false); // Asynchronously read the response content as a string
-				return JsonConvert.DeserializeObject<ComponentVersionInfo>(content); // Deserialize the JSON content into the ComponentVersionInfo object
+					var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false); // Asynchronously read the response content as a string
+					return JsonConvert.DeserializeObject<ComponentVersionInfo>(content); // Deserialize the JSON content into the ComponentVersionInfo object
+				}
 			}
 			catch (Exception e)
 			{
@@ -79,6 +80,7 @@ namespace BaseComponent
 			catch (Exception e)
 			{
                 _log.Exception(e, "Error on running " + nameof(GetZipAsync) + ".");
+				throw; // the caller must not record the version as installed
 			}
 		}
 	}

@@ -60,8 +60,11 @@ namespace BaseComponent
                             await LoadOnlineVersion(componentDirectory, assetDirectory, componentName, localJsonFilePath, componentClient, onlineVersion, fileSystem, _log);
                             return;
                         }
-                        _log.Event(LogEventLevel.Info, componentName + " Local version is up to date.");
-                        return;
+                        if (VersionCompare(embeddedVersion.Version, loadedVersion.Version) <= 0)
+                        {
+                            _log.Event(LogEventLevel.Info, componentName + " Local version is up to date.");
+                            return;
+                        }
                     }
                     
                     int embeddedComparison = VersionCompare(embeddedVersion.Version, loadedVersion.Version);

@@ -157,6 +157,9 @@ namespace BaseComponent
                         continue;
                     }
 
+                    // A zip may hold files in folders that have no entry of their own
+                    Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+
                     // Check if the file already exists and delete it if so
                     if (File.Exists(filePath))
                     {

@@ -69,6 +69,11 @@ namespace BaseComponent
                             _log.Event(LogEventLevel.Debug, "File '{0}' already exists. Overwriting.", entryFullPath); // Log the event.
                             await _fileSystem.File.DeleteAsync(entryFullPath); // Delete the file.
                         }
+                        else if (!overwrite && await _fileSystem.File.ExistsAsync(entryFullPath)) // Without overwrite an existing file is kept.
+                        {
+                            _log.Event(LogEventLevel.Debug, "File '{0}' already exists. Skipping.", entryFullPath);
+                            continue;
+                        }
 
                         // Get the decompressed stream of the entry from the zip
                         using (Stream entryStream = await _compressedFileReader.GetDecompressedStreamAsync(data, entry))

@@ -77,13 +77,16 @@ namespace AlarmClock.Tests.P005
         /// <summary>Test double: an update server at https://updates.test/c/ holding version 2.0.0 and its zip.</summary>
         private sealed class UpdateServer : IHttpClient
         {
+            private readonly bool _zip;
+            public UpdateServer(bool zip = true) { _zip = zip; }
+
             public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request) => Task.FromResult(
                 request.RequestUri.ToString() == "https://updates.test/c/" + Name + ".version.json"
                     ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"Version\":\"2.0.0\"}") }
                     : new HttpResponseMessage(HttpStatusCode.NotFound));
 
             public Task<Stream> GetStreamAsync(string requestUri) =>
-                requestUri == "https://updates.test/c/" + Name + ".zip" ? Task.FromResult<Stream>(new MemoryStream(TestFiles.Zip("index.html", "online")))
+                _zip && requestUri == "https://updates.test/c/" + Name + ".zip" ? Task.FromResult<Stream>(new MemoryStream(TestFiles.Zip("index.html", "online")))
                 : throw new HttpRequestException("404 " + requestUri);
 
             public void Dispose() { }
@@ -102,6 +105,20 @@ namespace AlarmClock.Tests.P005
 
             Assert.Equal("online", File.ReadAllText(Path.Combine(dir, "a", "index.html")));
             Assert.Equal("online", File.ReadAllText(Path.Combine(dir, "b", "index.html")));
+        }
+
+        [Fact]
+        public async Task AFailedDownloadWritesNoVersionFileSoTheUpdateIsTriedAgain()
+        {
+            var component = TestFiles.TempDir();
+            var fs = new LocalFileSystemFactory().CreateAsyncFileSystem();
+            var log = new ListLog();
+            var extractor = new ZipCompressedFileExtractor(new ZipFileReader(), fs, log);
+
+            await ComponentVersionChecker.CheckAndUpdateVersionAsync(Prefix, component, TestFiles.TempDir(), Name, new Resources(),
+                new ComponentClient(new UpdateServer(zip: false), "https://updates.test/c/", extractor, log), fs, extractor, log);
+
+            Assert.False(File.Exists(Path.Combine(component, Name + ".version.json")));
         }
     }
 }

@@ -26,6 +26,12 @@ namespace AlarmClock.Tests.P005
             Assert.Equal("new", File.ReadAllText(Path.Combine(target, "sub", "ok.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "evil.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "evil2.txt")));
+
+            // Without overwrite an existing file is kept whole, a new one is written.
+            await extractor.ExtractCompressedFileToAsync(TestFiles.Zip("sub/ok.txt", "x", "sub/more.txt", "more"), target);
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(target, "sub", "ok.txt")));
+            Assert.Equal("more", File.ReadAllText(Path.Combine(target, "sub", "more.txt")));
         }
     }
 }
