@@ -21,8 +21,8 @@ namespace Sellevan.Core.Data
         /// <returns>query component</returns>
         public string WhereClause()
         {
-            // Joins CustomWhere after the filters; emptied when there are no filters so the clause
-            // doesn't start with AND.
+            // Joins CustomWhere after the filters, in brackets so an OR in it stays inside; emptied
+            // when there are no filters so the clause doesn't start with AND.
             var prefix = " AND ";
             if (!Filters.Any())
             {
@@ -67,7 +67,7 @@ namespace Sellevan.Core.Data
             }
             if (!string.IsNullOrWhiteSpace(CustomWhere))
             {
-                sb.Append(prefix + CustomWhere);
+                sb.Append(prefix == "" ? CustomWhere : prefix + "(" + CustomWhere + ")");
             }
             return sb.ToString();
         }
@@ -89,7 +89,7 @@ namespace Sellevan.Core.Data
                 var s = Sorts[i];
                 if (s == null) continue;
                 sb.Append($"{s.BuildPropertyString()} {(s.IsAscending ? "ASC" : "DESC")}");
-                if (i < Sorts.Count - 1)
+                if (Sorts.Skip(i + 1).Any(n => n != null))
                 {
                     sb.Append(", ");
                 }
