@@ -117,10 +117,7 @@ public class DirectoryBase : IDirectory
         throw new NotImplementedException();
     }
 
-    /// <summary>
-    /// This overload is not virtual, so subclasses cannot override it and it always throws.
-    /// </summary>
-    public string[] GetFileSystemEntries(string path, string searchPattern, SearchOption searchOption)
+    public virtual string[] GetFileSystemEntries(string path, string searchPattern, SearchOption searchOption)
     {
         throw new NotImplementedException();
     }
