@@ -70,7 +70,7 @@ namespace SELLEVAN.ProductsComponent
                             extractorIR,
                             _log);
 
-                        ComponentVersionChecker.CheckAndUpdateVersionAsync(
+                        AsyncHelper.RunSync(() => ComponentVersionChecker.CheckAndUpdateVersionAsync(
                             _writeJsonfilename,
                             componentDirectory,
                             assetDirectory,
@@ -80,7 +80,7 @@ namespace SELLEVAN.ProductsComponent
                             _fsa,
                             extractorIR,
                             _log
-                            );
+                            ));
                         // Define the HTML content in a string
                         string htmlContent = $@"<!DOCTYPE html>
                         <html>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using AlarmClock.Tests.P005;
 using Sellevan.Core.Utils;
@@ -32,11 +31,7 @@ namespace AlarmClock.Tests.P001
             new ProductsComponentLoader(new ListLog(), html, html, new LocalFileSystemFactory(), new NoUpdates(), assets);
 
             Assert.Contains("url=Components/SELLEVAN.ProductsComponent/index.html", File.ReadAllText(Path.Combine(html, "index.html")));
-            // The version check runs on after the constructor returns; the version file is written last.
-            var version = Path.Combine(assets, "assets", "SELLEVAN.ProductsComponent", "SELLEVAN.ProductsComponent.version.json");
-            for (int i = 0; i < 100 && !File.Exists(version); i++)
-                Thread.Sleep(100);
-            Assert.True(File.Exists(version));
+            Assert.True(File.Exists(Path.Combine(assets, "assets", "SELLEVAN.ProductsComponent", "SELLEVAN.ProductsComponent.version.json")));
             Assert.Contains("SELLEVAN Products", File.ReadAllText(Path.Combine(html, "Components", "SELLEVAN.ProductsComponent", "index.html")));
             Assert.Contains("SELLEVAN Products", File.ReadAllText(Path.Combine(assets, "assets", "SELLEVAN.ProductsComponent", "index.html")));
         }

@@ -127,8 +127,7 @@ namespace AlarmClock.Tests.P002
             string dir = Path.Combine(_dir, "install");
             new ProductWrapperComponent("inst1", "comp2", null, new CwsController("unused", _log), new RefusingLicenceServer(), _log, new ProductWebComponents(), dir, dir, "1.2.3");
 
-            string version = Path.Combine(dir, "assets", "SELLEVAN.ProductWrapper", "SELLEVAN.ProductWrapper.version.json");
-            for (int i = 0; i < 100 && !File.Exists(version); i++) Thread.Sleep(100);
+            Assert.True(File.Exists(Path.Combine(dir, "assets", "SELLEVAN.ProductWrapper", "SELLEVAN.ProductWrapper.version.json")));
             Assert.True(File.Exists(Path.Combine(dir, "Components", "SELLEVAN.ProductWrapper", "index.html")));
             Assert.Contains("licence/key", File.ReadAllText(Path.Combine(dir, "assets", "SELLEVAN.ProductWrapper", "index.html")));
         }

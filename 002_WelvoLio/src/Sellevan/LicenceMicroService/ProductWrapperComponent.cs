@@ -26,6 +26,7 @@ namespace Sellevan.LicenceMicroService
         /// instance.
         /// </summary>
         private static bool _htmlComponentProductWrapperInstalled;
+        private static readonly object _installLock = new object();
         /// <summary>
         /// Static and overwritten by each constructor call. The static helpers in this class read
         /// this shared value.
@@ -83,7 +84,7 @@ namespace Sellevan.LicenceMicroService
             AddComponentRoute("lcdlog/period/cancel", LogPeriodCancel);
             // {Hours} is a named group that LogPeriod reads back through request.match.
             AddComponentRoute("lcdlog/period/{Hours}", LogPeriod);
-            lock (new object())
+            lock (_installLock)
             {
                 // Only the first instance in the process installs the assets. Later instances skip
                 // this block.
@@ -112,7 +113,7 @@ namespace Sellevan.LicenceMicroService
                         IResourceLoader resourceLoader = new ManifestResourceLoader(executingAssembly);
                         ICompressedFileExtractor extractor = new ZipCompressedFileExtractor(new ZipFileReader(), fileSystem, _log);
                         IComponentClient componentClient = new ComponentClient(httpClient, "https://webcomponents.example/DeathStarLaser/", extractor, _log);
-                        ComponentVersionChecker.CheckAndUpdateVersionAsync(embeddedWebComponentDir, webComponentDir, assetsDir, "SELLEVAN.ProductWrapper", resourceLoader, componentClient, fileSystem, extractor, _log);
+                        AsyncHelper.RunSync(() => ComponentVersionChecker.CheckAndUpdateVersionAsync(embeddedWebComponentDir, webComponentDir, assetsDir, "SELLEVAN.ProductWrapper", resourceLoader, componentClient, fileSystem, extractor, _log));
                     }
                     catch (Exception _exception)
                     {
@@ -233,10 +234,15 @@ namespace Sellevan.LicenceMicroService
 
             if (request.HttpMethod == "POST")
             {
+                if (!double.TryParse(hours, out double period))
+                {
+                    response.JsonError(request.HttpMethod);
+                    return;
+                }
                 StartLogging();
                 var msg = $"Started Log Timer will Stop logging in {hours} hours";
                 _log.Event(LogEventLevel.Debug, msg);
-                _logTimer.StartTimer(Convert.ToDouble(hours));
+                _logTimer.StartTimer(period);
                 response.SetStatusCode(200);
                 response.SetContentType(("application/json"));
                 response.SetContent(JsonConvert.SerializeObject(new JsendResponse
