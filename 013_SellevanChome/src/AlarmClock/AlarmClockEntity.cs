@@ -604,10 +604,8 @@ namespace Sellevan.Chome.AlarmClock
 
         private void SaveState()
         {
-            ClockState snapshot;
-            // The lock is held only to read the reference; the disk write happens outside it.
-            lock (_clockLock) { snapshot = _state; }
-            _store.Save(snapshot);
+            // Saved under the lock, so the save never walks state that another thread is changing.
+            lock (_clockLock) { _store.Save(_state); }
         }
 
         /// <summary>

@@ -216,6 +216,12 @@ namespace AlarmClock.Tests.P013
                 Assert.Equal("Tea", host.Driver.GetTimers().Single().Label);
                 Assert.Equal("Tea", host.Driver.GetHistory().Single().Title);
                 Assert.Contains("label=\"Wake  07:00", host.Get("extension:uiDefinition"));
+
+                // Cut off after the old save was removed and before the new one took its name.
+                host.Stop();
+                File.Move(host.StateFile, host.StateFile + ".tmp");
+                host.Start();
+                Assert.Equal("Wake", host.Driver.GetAlarms().Single().Label);
             }
         }
 

@@ -48,6 +48,12 @@ namespace Sellevan.Chome.AlarmClock.Scheduling
             {
                 try
                 {
+                    // A save cut off after the old file was removed leaves only its temporary
+                    // file, written in full: it takes the save's place.
+                    if (!File.Exists(_path) && File.Exists(_path + ".tmp"))
+                    {
+                        File.Move(_path + ".tmp", _path);
+                    }
                     if (!File.Exists(_path))
                     {
                         _log.Event(LogEventLevel.Information,
