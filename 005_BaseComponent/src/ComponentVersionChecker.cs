@@ -60,11 +60,6 @@ namespace BaseComponent
                             await LoadOnlineVersion(componentDirectory, assetDirectory, componentName, localJsonFilePath, componentClient, onlineVersion, fileSystem, _log);
                             return;
                         }
-                        if (VersionCompare(embeddedVersion.Version, loadedVersion.Version) <= 0)
-                        {
-                            _log.Event(LogEventLevel.Info, componentName + " Local version is up to date.");
-                            return;
-                        }
                     }
                     
                     int embeddedComparison = VersionCompare(embeddedVersion.Version, loadedVersion.Version);
@@ -74,6 +69,7 @@ namespace BaseComponent
                         await LoadEmbeddedVersion(componentNameInSolution, componentName, componentDirectory, assetDirectory, resourceLoader, compressedFilExtractor, fileSystem);
                         return;
                     }
+                    _log.Event(LogEventLevel.Info, componentName + " Local version is up to date.");
                 }
                 else
                 {
