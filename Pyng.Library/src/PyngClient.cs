@@ -585,7 +585,7 @@ namespace Pyng.Library
             JsonNode node;
             string reason;
             if (!JsonParser.TryParse(response.Body, out node, out reason)) return false;
-            return Loose.Int(node as JsonObject, "errorSource") == 5001;
+            return Loose.Int(node as JsonObject, "errorSource") == PyngErrorSources.SessionRefused;
         }
 
         /// <summary>Turns a response into a result, running the processor's own error rules before invoking <paramref name="onSuccess"/>.</summary>
