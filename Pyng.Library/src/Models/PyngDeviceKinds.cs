@@ -211,8 +211,8 @@ namespace Pyng.Library.Models
                 return new PyngDeviceClassification(device, PyngDeviceKind.Unknown, PyngDeviceKindSource.None, NoKinds);
 
             var candidates = new List<PyngDeviceKind>();
-            foreach (KeyValuePair<PyngDeviceKind, Dictionary<int, List<PyngItem>>> kind in _byKind)
-                if (kind.Value.ContainsKey(device.Id)) candidates.Add(kind.Key);
+            foreach (KeyValuePair<PyngDeviceKind, Dictionary<int, List<PyngItem>>> listing in _byKind)
+                if (listing.Value.ContainsKey(device.Id)) candidates.Add(listing.Key);
             // Sorting by enum value keeps Candidates and Key stable, whatever order the dictionary
             // enumerates in.
             candidates.Sort();
