@@ -9,7 +9,7 @@ namespace BaseComponent
 {
     public static class ComponentVersionChecker
     {
-        public static async Task CheckAndUpdateVersionAsync(string componentNameInSolution, string componentDirectory, string assetDirectory, string componentName, IResourceLoader resourceLoader, IComponentClient componentClient, IAsyncFileSystem fileSystem, ICompressedFileExtractor compressedFilExtractor, ILog log)
+        public static async Task CheckAndUpdateVersionAsync(string componentNameInSolution, string componentDirectory, string assetDirectory, string componentName, IResourceLoader resourceLoader, IComponentClient componentClient, IAsyncFileSystem fileSystem, ICompressedFileExtractor compressedFileExtractor, ILog log)
         {
             ILog _log = log.ForContext(nameof(CheckAndUpdateVersionAsync));
             string localJsonFilePath = fileSystem.Path.Combine(componentDirectory, GetEmbeddedVersionFilenameWithoutNamespace(componentName));
@@ -22,8 +22,8 @@ namespace BaseComponent
                 // Load the local JSON file
                 if (await fileSystem.File.ExistsAsync(localJsonFilePath))
                 {
-                    string localLocalVersionInfoTxt = await fileSystem.File.ReadAllTextAsync(localJsonFilePath); // Read the Local Version File from JSON
-                    loadedVersion = JsonConvert.DeserializeObject<ComponentVersionInfo>(localLocalVersionInfoTxt); // Deserialize the JSON content into the ComponentVersionInfo object
+                    string localVersionInfoTxt = await fileSystem.File.ReadAllTextAsync(localJsonFilePath); // Read the Local Version File from JSON
+                    loadedVersion = JsonConvert.DeserializeObject<ComponentVersionInfo>(localVersionInfoTxt); // Deserialize the JSON content into the ComponentVersionInfo object
                 }
                 else
                 {
@@ -66,7 +66,7 @@ namespace BaseComponent
                     if (embeddedComparison > 0)
                     {
                         // Embedded is Newer
-                        await LoadEmbeddedVersion(componentNameInSolution, componentName, componentDirectory, assetDirectory, resourceLoader, compressedFilExtractor, fileSystem);
+                        await LoadEmbeddedVersion(componentNameInSolution, componentName, componentDirectory, assetDirectory, resourceLoader, compressedFileExtractor, fileSystem);
                         return;
                     }
                     _log.Event(LogEventLevel.Info, componentName + " Local version is up to date.");
@@ -83,7 +83,7 @@ namespace BaseComponent
                     }
 
                     _log.Event(LogEventLevel.Info, "Extracting embedded " + componentName + " version " + embeddedVersion.Version + ".");
-                    await LoadEmbeddedVersion(componentNameInSolution, componentName, componentDirectory, assetDirectory, resourceLoader, compressedFilExtractor, fileSystem);
+                    await LoadEmbeddedVersion(componentNameInSolution, componentName, componentDirectory, assetDirectory, resourceLoader, compressedFileExtractor, fileSystem);
                     return;
 
                 }
