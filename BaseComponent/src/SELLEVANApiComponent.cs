@@ -55,9 +55,8 @@ namespace BaseComponent
 
         protected string GetVersion()
         {
-            string version = Assembly.GetAssembly(GetType())
+            return Assembly.GetAssembly(GetType())
                 .GetName().Version.ToString();
-            return version;
         }
 
     }
