@@ -38,11 +38,11 @@ namespace BaseComponent
             var version = GetVersion();
 
             var versionPair = new KeyValuePair<string, string>("Version", version);
-            var nameObject = new KeyValuePair<string, string>("ComponentName", ComponentApiName);
+            var namePair = new KeyValuePair<string, string>("ComponentName", ComponentApiName);
             var responseObject = new Dictionary<string, string>
             {
                 { versionPair.Key, versionPair.Value },
-                { nameObject.Key, nameObject.Value }
+                { namePair.Key, namePair.Value }
             };
 
             response.SetStatusCode(200);
