@@ -26,7 +26,7 @@ namespace SELLEVAN.ProductsComponent
             ILog log,
             string componentLoadDir,
             string basewebpath,
-            LocalFileSystemFactory _fs,
+            LocalFileSystemFactory fileSystemFactory,
             IHttpClient httpClient,
 
             string assetLoadDir,
@@ -44,7 +44,7 @@ namespace SELLEVAN.ProductsComponent
                     try
                     {
                         _log.Event(LogEventLevel.Information, "Installing Products Component ");
-                        var _writeJsonfilename = "SELLEVAN.ProductsComponent.WebComponent";
+                        var webComponentPrefix = "SELLEVAN.ProductsComponent.WebComponent";
                         // With componentLoadDir "/html" this gives
                         // "/html/Components/SELLEVAN.ProductsComponent"; the default redirect
                         // "Components" matches that folder name.
@@ -58,27 +58,27 @@ namespace SELLEVAN.ProductsComponent
 
                         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                         var httpsClient = httpClient;
-                        _fs = new LocalFileSystemFactory();
-                        var _fsa = _fs.CreateAsyncFileSystem();
-                        IResourceLoader mafnifestResourceLoader = new ManifestResourceLoader(assembly);
-                        var fe = new ZipFileReader();
-                        ICompressedFileExtractor extractorIR = new ZipCompressedFileExtractor(fe, _fsa, _log);
+                        fileSystemFactory = new LocalFileSystemFactory();
+                        var fileSystem = fileSystemFactory.CreateAsyncFileSystem();
+                        IResourceLoader manifestResourceLoader = new ManifestResourceLoader(assembly);
+                        var zipFileReader = new ZipFileReader();
+                        ICompressedFileExtractor extractor = new ZipCompressedFileExtractor(zipFileReader, fileSystem, _log);
                         //assume base url
                         IComponentClient componentClient = new ComponentClient(
                             httpsClient, 
                             "https://components.example/DeathStarLaser/",
-                            extractorIR,
+                            extractor,
                             _log);
 
                         AsyncHelper.RunSync(() => ComponentVersionChecker.CheckAndUpdateVersionAsync(
-                            _writeJsonfilename,
+                            webComponentPrefix,
                             componentDirectory,
                             assetDirectory,
                             "SELLEVAN.ProductsComponent",
-                            mafnifestResourceLoader,
+                            manifestResourceLoader,
                             componentClient,
-                            _fsa,
-                            extractorIR,
+                            fileSystem,
+                            extractor,
                             _log
                             ));
                         // Define the HTML content in a string
