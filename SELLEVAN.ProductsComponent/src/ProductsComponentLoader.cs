@@ -57,7 +57,6 @@ namespace SELLEVAN.ProductsComponent
                         Directory.CreateDirectory(assetDirectory);
 
                         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                        var httpsClient = httpClient;
                         fileSystemFactory = new LocalFileSystemFactory();
                         var fileSystem = fileSystemFactory.CreateAsyncFileSystem();
                         IResourceLoader manifestResourceLoader = new ManifestResourceLoader(assembly);
@@ -65,7 +64,7 @@ namespace SELLEVAN.ProductsComponent
                         ICompressedFileExtractor extractor = new ZipCompressedFileExtractor(zipFileReader, fileSystem, _log);
                         //assume base url
                         IComponentClient componentClient = new ComponentClient(
-                            httpsClient, 
+                            httpClient, 
                             "https://components.example/DeathStarLaser/",
                             extractor,
                             _log);
