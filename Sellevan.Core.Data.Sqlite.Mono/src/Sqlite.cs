@@ -70,10 +70,10 @@ namespace Sellevan.Core.Data.Sqlite.Mono
                     command.ExecuteNonQuery();
                 }
 
-                using (var textekeyCmd = connection.CreateCommand())
+                using (var textrekeyCmd = connection.CreateCommand())
                 {
-                    textekeyCmd.CommandText = "PRAGMA textrekey='aes128:" + GenerateDbPassword("<DB_PASSWORD>") + "';";
-                    textekeyCmd.ExecuteNonQuery();
+                    textrekeyCmd.CommandText = "PRAGMA textrekey='aes128:" + GenerateDbPassword("<DB_PASSWORD>") + "';";
+                    textrekeyCmd.ExecuteNonQuery();
                 }
             }
         }
