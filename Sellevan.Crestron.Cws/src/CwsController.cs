@@ -57,8 +57,7 @@ namespace Sellevan.Crestron.Cws
                 var HostName = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_HOSTNAME, id);
                 var Domain = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_DOMAIN_NAME, id);
                 var PortNumber = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_CWS_PORT, id);
-                string baseUrl = $"http://{HostName}{(Domain.Length > 0 ? "." + Domain : "")}{(PortNumber == "80" ? "" : ":" + PortNumber)}/cws{(_cwsPath.StartsWith(("/")) ? _cwsPath : "/" + _cwsPath)}/";
-                return baseUrl;
+                return $"http://{HostName}{(Domain.Length > 0 ? "." + Domain : "")}{(PortNumber == "80" ? "" : ":" + PortNumber)}/cws{(_cwsPath.StartsWith(("/")) ? _cwsPath : "/" + _cwsPath)}/";
             }
         }
 
@@ -73,8 +72,7 @@ namespace Sellevan.Crestron.Cws
                 var HostName = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_CURRENT_IP_ADDRESS, id);
                 var PortNumber = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_CWS_PORT, id);
                 // get current ip address an port number 
-                string baseUrl = $"http://{HostName}{(PortNumber == "80" ? "" : ":" + PortNumber)}/cws{(_cwsPath.StartsWith(("/")) ? _cwsPath : "/" + _cwsPath)}/";
-                return baseUrl;
+                return $"http://{HostName}{(PortNumber == "80" ? "" : ":" + PortNumber)}/cws{(_cwsPath.StartsWith(("/")) ? _cwsPath : "/" + _cwsPath)}/";
             }
         }
         /// <summary>
