@@ -41,7 +41,7 @@ namespace AlarmClock.Tests.Sellevan.Crestron.Cws
         public CwsControllerTests()
         {
             Loopback.SetPort();
-            _cws = new CwsController("p007" + Guid.NewGuid().ToString("N"), new ListLog());
+            _cws = new CwsController("test" + Guid.NewGuid().ToString("N"), new ListLog());
             _cws.RegisterHandler("items/{id}", (req, res) =>
             {
                 _calls++;
