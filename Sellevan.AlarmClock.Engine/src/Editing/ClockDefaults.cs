@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Sellevan.AlarmClock.Engine.Model;
+using Sellevan.AlarmClock.Engine.Scheduling;
 
 namespace Sellevan.AlarmClock.Engine.Editing
 {
@@ -26,7 +27,7 @@ namespace Sellevan.AlarmClock.Engine.Editing
             state.Alarms = (state.Alarms ?? new List<AlarmDefinition>()).Where(delegate(AlarmDefinition a) { return a != null; }).ToList();
             state.Timers = (state.Timers ?? new List<TimerDefinition>()).Where(delegate(TimerDefinition t) { return t != null; }).ToList();
             // Only the first 50 non-null history entries are kept.
-            state.History = (state.History ?? new List<HistoryEntry>()).Where(delegate(HistoryEntry h) { return h != null; }).Take(50).ToList();
+            state.History = (state.History ?? new List<HistoryEntry>()).Where(delegate(HistoryEntry h) { return h != null; }).Take(History.Capacity).ToList();
             if (state.NextId < 1) state.NextId = 1;
             if (state.Tile == null) state.Tile = new TileSettings();
 
@@ -58,12 +59,12 @@ namespace Sellevan.AlarmClock.Engine.Editing
                 if (timer.State != TimerState.Running) timer.EndsUtc = null;
             }
 
-            state.Events = Numbered(state.Events, 10, delegate(int n) { return new NamedEvent { Number = n, Name = DefaultEventName(n) }; },
+            state.Events = Numbered(state.Events, ClockEditor.EventCount, delegate(int n) { return new NamedEvent { Number = n, Name = DefaultEventName(n) }; },
                 delegate(NamedEvent e) { return e.Number; }, delegate(NamedEvent e) { if (string.IsNullOrWhiteSpace(e.Name)) e.Name = DefaultEventName(e.Number); });
-            state.Delays = Numbered(state.Delays, 10, delegate(int n) { return new DelaySlot { Number = n, Name = DefaultDelayName(n) }; },
+            state.Delays = Numbered(state.Delays, ClockEditor.DelayCount, delegate(int n) { return new DelaySlot { Number = n, Name = DefaultDelayName(n) }; },
                 delegate(DelaySlot d) { return d.Number; }, delegate(DelaySlot d) { if (string.IsNullOrWhiteSpace(d.Name)) d.Name = DefaultDelayName(d.Number); if (d.EndsUtc == null) d.StartedUtc = null; });
 
-            state.SchemaVersion = 1;
+            state.SchemaVersion = ClockState.CurrentSchemaVersion;
             return state;
         }
 
@@ -83,13 +84,13 @@ namespace Sellevan.AlarmClock.Engine.Editing
         {
             actions = actions ?? new ActionSet();
             // Event numbers outside 1 to 10 are dropped, matching the ten numbered events.
-            actions.EventNumbers = (actions.EventNumbers ?? new List<int>()).Where(delegate(int n) { return n >= 1 && n <= 10; })
+            actions.EventNumbers = (actions.EventNumbers ?? new List<int>()).Where(delegate(int n) { return n >= 1 && n <= ClockEditor.EventCount; })
                 .Distinct().OrderBy(delegate(int n) { return n; }).ToList();
             if (actions.SceneId != null && actions.SceneId.Value <= 0) actions.SceneId = null;
             // A name is cleared whenever its id is gone, so a stale name never shows without an
             // id.
             if (actions.SceneId == null) actions.SceneName = null;
-            if (actions.ChimeId != null && (actions.ChimeId.Value < 1 || actions.ChimeId.Value > 10)) actions.ChimeId = null;
+            if (actions.ChimeId != null && (actions.ChimeId.Value < 1 || actions.ChimeId.Value > ClockEditor.MaxChimeId)) actions.ChimeId = null;
             if (actions.ChimeId == null) actions.ChimeName = null;
             return actions;
         }
