@@ -398,7 +398,7 @@ namespace Sellevan.AlarmClock.Engine.Editing
             // Null leaves the days alone; an empty list makes the alarm one-shot.
             if (change.RepeatDays != null)
             {
-                if (change.RepeatDays.Any(d => (int)d < (int)DayOfWeek.Sunday || (int)d > (int)DayOfWeek.Saturday))
+                if (change.RepeatDays.Any(d => d < DayOfWeek.Sunday || d > DayOfWeek.Saturday))
                     return "A repeat day is not a day of the week.";
                 // Duplicates are dropped and the days put in Describe.WeekOrder order.
                 alarm.RepeatDays = change.RepeatDays.Distinct().OrderBy(Describe.WeekOrder).ToList();
