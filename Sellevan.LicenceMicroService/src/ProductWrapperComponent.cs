@@ -115,19 +115,19 @@ namespace Sellevan.LicenceMicroService
                         IComponentClient componentClient = new ComponentClient(httpClient, "https://webcomponents.example/DeathStarLaser/", extractor, _log);
                         AsyncHelper.RunSync(() => ComponentVersionChecker.CheckAndUpdateVersionAsync(embeddedWebComponentDir, webComponentDir, assetsDir, "SELLEVAN.ProductWrapper", resourceLoader, componentClient, fileSystem, extractor, _log));
                     }
-                    catch (Exception _exception)
+                    catch (Exception exception)
                     {
                         // Unpack errors go to the Crestron error log on a processor and to the
                         // console elsewhere. They are always written to _log as well.
                         if (_targetIsCrestron)
                         {
-                            Crestron.SimplSharp.ErrorLog.Error("Error Unpacking Component " + _exception.Message);
+                            Crestron.SimplSharp.ErrorLog.Error("Error Unpacking Component " + exception.Message);
                         }
                         else
                         {
-                            Console.WriteLine("Error Unpacking Component " + _exception.Message);
+                            Console.WriteLine("Error Unpacking Component " + exception.Message);
                         }
-                        _log.Exception(_exception, "Error Unpacking Component ");
+                        _log.Exception(exception, "Error Unpacking Component ");
                     }
                     // Set even after a failure, so later instances do not retry a failed install.
                     _htmlComponentProductWrapperInstalled = true;
@@ -372,7 +372,7 @@ namespace Sellevan.LicenceMicroService
                 LicenceStatus = result.LicenceStatus
             };
         }
-        private void SummaryHandler(IHttpCwsRequest arg1, IHttpCwsResponse response)
+        private void SummaryHandler(IHttpCwsRequest request, IHttpCwsResponse response)
         {
             // Kept if the version lookup fails, so the summary is still returned and ProductData
             // comes from this empty model.
