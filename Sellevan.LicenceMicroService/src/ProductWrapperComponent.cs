@@ -218,7 +218,7 @@ namespace Sellevan.LicenceMicroService
                 StopLogging();
                 _logTimer.StopTimer();
                 response.SetStatusCode(200);
-                response.SetContentType(("application/json"));
+                response.SetContentType("application/json");
                 response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                 {
                     Status = ApiStatus.success,
@@ -244,7 +244,7 @@ namespace Sellevan.LicenceMicroService
                 _log.Event(LogEventLevel.Debug, msg);
                 _logTimer.StartTimer(period);
                 response.SetStatusCode(200);
-                response.SetContentType(("application/json"));
+                response.SetContentType("application/json");
                 response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                 {
                     Status = ApiStatus.success,
