@@ -13,10 +13,10 @@ public interface IHttpCwsResponse
     /// <summary>
     /// Parameters are a header name and its value.
     /// </summary>
-    void AddHeader(string contentDisposition, string attachmentFilenameDebugFileTxt);
+    void AddHeader(string name, string value);
     /// <summary>
-    /// Writes fileBytesLength bytes from fileBytes starting at offset i.
+    /// Writes count bytes from buffer starting at offset.
     /// </summary>
-    void StreamWrite(byte[] fileBytes, int i, int fileBytesLength);
+    void StreamWrite(byte[] buffer, int offset, int count);
     void Redirect(string location);
 }
