@@ -55,20 +55,18 @@ namespace Sellevan.Crestron.Cws
             HandleError(_httpCwsContext, 500, "Data in incorrect format ", "");
         }
 
-        public void AddHeader(string contentDisposition, string attachmentFilenameDebugFileTxt)
+        public void AddHeader(string name, string value)
         {
-            // The parameter names suggest one header, but any header name and value can be passed
-            // in.
-            _httpCwsContext.Response.Headers.Add(contentDisposition, attachmentFilenameDebugFileTxt);
+            _httpCwsContext.Response.Headers.Add(name, value);
         }
 
-        public void StreamWrite(byte[] fileBytes, int i, int fileBytesLength)
+        public void StreamWrite(byte[] buffer, int offset, int count)
         {
             // Disposing closes the output stream, so this can be called only once for each
             // response.
             using (Stream stream = _httpCwsContext.Response.OutputStream)
             {
-                stream.Write(fileBytes, i, fileBytesLength);
+                stream.Write(buffer, offset, count);
 
             }
         }
