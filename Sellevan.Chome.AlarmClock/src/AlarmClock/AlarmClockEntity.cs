@@ -1038,9 +1038,9 @@ namespace Sellevan.Chome.AlarmClock
                         // A renamed event is removed and registered again as a new DynamicEvent
                         // carrying the new name.
                         if (_events.ContainsKey(id)) { RemoveEvent(id); }
-                        DynamicEvent please = new DynamicEvent(id, name);
-                        AddEvent(this, id, please);
-                        _events[id] = please;
+                        DynamicEvent dynamicEvent = new DynamicEvent(id, name);
+                        AddEvent(this, id, dynamicEvent);
+                        _events[id] = dynamicEvent;
                     });
                     changed = true;
                 }
@@ -1068,10 +1068,10 @@ namespace Sellevan.Chome.AlarmClock
 
         private void RaiseEvent(string id, IList<string> done, IList<string> failed)
         {
-            DynamicEvent please;
-            lock (_events) { _events.TryGetValue(id, out please); }
+            DynamicEvent dynamicEvent;
+            lock (_events) { _events.TryGetValue(id, out dynamicEvent); }
             // An event that is not registered is written to the history as a failure, not thrown.
-            if (please == null)
+            if (dynamicEvent == null)
             {
                 failed.Add("event " + id + " is not registered");
                 return;
@@ -1080,12 +1080,12 @@ namespace Sellevan.Chome.AlarmClock
             {
                 // A false result means nothing is programmed on the event. That is still recorded
                 // as done.
-                bool anything = please.Raise();
-                done.Add("raised " + please.FriendlyName + (anything ? string.Empty : " (nothing is programmed on it)"));
+                bool anything = dynamicEvent.Raise();
+                done.Add("raised " + dynamicEvent.FriendlyName + (anything ? string.Empty : " (nothing is programmed on it)"));
             }
             catch (Exception ex)
             {
-                failed.Add("could not raise " + please.FriendlyName + " (" + ex.GetBaseException().Message + ")");
+                failed.Add("could not raise " + dynamicEvent.FriendlyName + " (" + ex.GetBaseException().Message + ")");
             }
         }
 
