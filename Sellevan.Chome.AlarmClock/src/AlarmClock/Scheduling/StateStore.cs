@@ -138,12 +138,12 @@ namespace Sellevan.Chome.AlarmClock.Scheduling
         {
             try
             {
-                string notes = _path + ".bad";
-                if (File.Exists(notes))
+                string badPath = _path + ".bad";
+                if (File.Exists(badPath))
                 {
-                    File.Delete(notes);
+                    File.Delete(badPath);
                 }
-                File.Move(_path, notes);
+                File.Move(_path, badPath);
             }
             catch
             {
