@@ -1177,7 +1177,7 @@ namespace Sellevan.Chome.AlarmClock
 
         private void Flag(string id, string name, Func<bool> read, Action<IDictionary<string, DriverEntityValue>> set = null)
         {
-            _panelValues[id] = delegate { return (object)read(); };
+            _panelValues[id] = delegate { return read(); };
             AddProperty(this, id, new DelegateBoolProperty(name, read));
             if (set != null)
             {
