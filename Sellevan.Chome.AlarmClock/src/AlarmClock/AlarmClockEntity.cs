@@ -125,14 +125,13 @@ namespace Sellevan.Chome.AlarmClock
             string diagnostics;
             _instanceId = ClaimInstanceId(args, out diagnostics);
 
-            LoadStep build;
-            using (build = Step("build logger"))
+            using (Step("build logger"))
             {
                 _log = Startup.DriverLog.ForInstance("CHALARMCLOCK", ManifestVersion(), _instanceId);
             }
             Log("Entity constructing. " + diagnostics);
 
-            using (build = Step("build configuration controller"))
+            using (Step("build configuration controller"))
             {
                 DataDrivenConfigurationControllerArgs controllerArgs =
                     DataDrivenConfigurationControllerArgs.FromResources(args, resources, "$root");
@@ -143,13 +142,13 @@ namespace Sellevan.Chome.AlarmClock
                     null);
             }
 
-            using (build = Step("create licence manager"))
+            using (Step("create licence manager"))
             {
                 _licence = new LicenceManager("CHALARMCLOCK", _log);
                 _licence.LicensingChanged += OnLicensingChanged;
             }
 
-            using (build = Step("load alarms"))
+            using (Step("load alarms"))
             {
                 // _state and _editor must exist before the events and the panel are registered
                 // below, because both read them.
@@ -157,20 +156,20 @@ namespace Sellevan.Chome.AlarmClock
                 LoadState();
             }
 
-            using (build = Step("create integrations"))
+            using (Step("create integrations"))
             {
                 _scenes = new SceneCatalogue(_log.ForContext("ProcessorApi"));
                 _chimes = new SonosChimeClient(_log.ForContext("SonosChime"));
             }
 
-            using (build = Step("register programming events"))
+            using (Step("register programming events"))
             {
                 // No definition-changed event is raised while constructing; the events are
                 // registered along with everything else.
                 SyncProgrammingEvents(raiseDefinitionChanged: false);
             }
 
-            using (build = Step("register panel capabilities"))
+            using (Step("register panel capabilities"))
             {
                 _uiFilePath = ResolveUiFilePath(args);
                 RegisterPanel();
@@ -192,14 +191,14 @@ namespace Sellevan.Chome.AlarmClock
                 AddCommand(this, "extension:setPropertyValue", new ExtensionSetPropertyValueExecutor(GetCommand, resources.Logger));
             }
 
-            using (build = Step("write panel UI definition"))
+            using (Step("write panel UI definition"))
             {
                 // The forced refresh creates the open and pick commands for the rows and announces
                 // the file.
                 RefreshUi(force: true);
             }
 
-            using (build = Step("start commissioning API (CWS)"))
+            using (Step("start commissioning API (CWS)"))
             {
                 StartCommissioning();
             }
@@ -208,14 +207,14 @@ namespace Sellevan.Chome.AlarmClock
             // clock below are not held up by it.
             Task.Run(delegate { Safely("deploy the setup app", AppDeployer.Deploy); });
 
-            using (build = Step("create product wrapper"))
+            using (Step("create product wrapper"))
             {
                 // Until this runs, _productWrapper is null, so a licence check started earlier
                 // skips the deploy and PublishAppUrls does nothing.
                 _productWrapper = new ProductWrapperManager(_log.ForContext("ProductWrapper"), _instanceId, _cws);
             }
 
-            using (build = Step("start the clock"))
+            using (Step("start the clock"))
             {
                 // The clock starts last, because its ticks use everything created above.
                 StartClock();
