@@ -42,7 +42,7 @@ namespace Sellevan.Chome.AlarmClock
     /// them to the processor: it reads the clock, saves the state, runs the scenes and
     /// the chimes, raises the events, and publishes the panel, the setup app API and health.
     /// </summary>
-    public class AlarmClockEntity : ReflectedAttributeDriverEntity, Cws.ICommissioningHost, IHealthSource
+    public class AlarmClockEntity : ReflectedAttributeDriverEntity, ICommissioningHost, IHealthSource
     {
         private readonly ILog _log;
         private readonly LicenceManager _licence;
@@ -179,7 +179,7 @@ namespace Sellevan.Chome.AlarmClock
                 {
                     // Only the file is written here. The row commands are created by RefreshUi
                     // below.
-                    File.WriteAllText(_uiFilePath, Ui.AlarmClockUi.Build(BuildPanelModel()));
+                    File.WriteAllText(_uiFilePath, AlarmClockUi.Build(BuildPanelModel()));
                 }
                 catch (Exception ex)
                 {
@@ -1250,74 +1250,74 @@ namespace Sellevan.Chome.AlarmClock
         /// <summary>
         /// Callers hold _clockLock. This returns null when the open alarm has been deleted.
         /// </summary>
-        private Sellevan.AlarmClock.Engine.Model.AlarmDefinition TargetAlarm()
+        private AlarmDefinition TargetAlarm()
         {
             return _targetKind == TargetKind.Alarm ? _editor.FindAlarm(_targetId) : null;
         }
 
-        private Sellevan.AlarmClock.Engine.Model.TimerDefinition TargetTimer()
+        private TimerDefinition TargetTimer()
         {
             return _targetKind == TargetKind.Timer ? _editor.FindTimer(_targetId) : null;
         }
 
-        private Sellevan.AlarmClock.Engine.Model.ActionSet TargetActions()
+        private ActionSet TargetActions()
         {
-            Sellevan.AlarmClock.Engine.Model.AlarmDefinition alarm = TargetAlarm();
+            AlarmDefinition alarm = TargetAlarm();
             if (alarm != null) { return alarm.Actions; }
-            Sellevan.AlarmClock.Engine.Model.TimerDefinition timer = TargetTimer();
+            TimerDefinition timer = TargetTimer();
             return timer != null ? timer.Actions : null;
         }
 
-        private string WithAlarm(Func<Sellevan.AlarmClock.Engine.Model.AlarmDefinition, string> read)
+        private string WithAlarm(Func<AlarmDefinition, string> read)
         {
             return Locked(delegate
             {
-                Sellevan.AlarmClock.Engine.Model.AlarmDefinition alarm = TargetAlarm();
+                AlarmDefinition alarm = TargetAlarm();
                 return alarm == null ? string.Empty : read(alarm);
             });
         }
 
-        private bool WithAlarmFlag(Func<Sellevan.AlarmClock.Engine.Model.AlarmDefinition, bool> read)
+        private bool WithAlarmFlag(Func<AlarmDefinition, bool> read)
         {
             return Locked(delegate
             {
-                Sellevan.AlarmClock.Engine.Model.AlarmDefinition alarm = TargetAlarm();
+                AlarmDefinition alarm = TargetAlarm();
                 return alarm != null && read(alarm);
             });
         }
 
-        private string WithTimer(Func<Sellevan.AlarmClock.Engine.Model.TimerDefinition, string> read)
+        private string WithTimer(Func<TimerDefinition, string> read)
         {
             return Locked(delegate
             {
-                Sellevan.AlarmClock.Engine.Model.TimerDefinition timer = TargetTimer();
+                TimerDefinition timer = TargetTimer();
                 return timer == null ? string.Empty : read(timer);
             });
         }
 
-        private bool WithTimerFlag(Func<Sellevan.AlarmClock.Engine.Model.TimerDefinition, bool> read)
+        private bool WithTimerFlag(Func<TimerDefinition, bool> read)
         {
             return Locked(delegate
             {
-                Sellevan.AlarmClock.Engine.Model.TimerDefinition timer = TargetTimer();
+                TimerDefinition timer = TargetTimer();
                 return timer != null && read(timer);
             });
         }
 
-        private string WithTarget(Func<Sellevan.AlarmClock.Engine.Model.ActionSet, string> read)
+        private string WithTarget(Func<ActionSet, string> read)
         {
             return Locked(delegate
             {
-                Sellevan.AlarmClock.Engine.Model.ActionSet actions = TargetActions();
+                ActionSet actions = TargetActions();
                 return actions == null ? string.Empty : read(actions);
             });
         }
 
-        private bool WithTargetFlag(Func<Sellevan.AlarmClock.Engine.Model.ActionSet, bool> read)
+        private bool WithTargetFlag(Func<ActionSet, bool> read)
         {
             return Locked(delegate
             {
-                Sellevan.AlarmClock.Engine.Model.ActionSet actions = TargetActions();
+                ActionSet actions = TargetActions();
                 return actions != null && read(actions);
             });
         }
@@ -1340,10 +1340,10 @@ namespace Sellevan.Chome.AlarmClock
             WithTargetId(TargetKind.Timer, delegate(string id) { Edit(e => e.UpdateTimer(id, change), false); });
         }
 
-        private void EditTargetActions(Action<Sellevan.AlarmClock.Engine.Model.ActionSet> change)
+        private void EditTargetActions(Action<ActionSet> change)
         {
             string id;
-            Sellevan.AlarmClock.Engine.Model.ActionSet copy;
+            ActionSet copy;
             TargetKind kind;
             // The live ActionSet is never changed in place. A copy is taken under the lock,
             // changed outside it, and written back through the editor, which saves and
@@ -1352,7 +1352,7 @@ namespace Sellevan.Chome.AlarmClock
             {
                 kind = _targetKind;
                 id = _targetId;
-                Sellevan.AlarmClock.Engine.Model.ActionSet current = TargetActions();
+                ActionSet current = TargetActions();
                 if (current == null) { return; }
                 copy = current.Copy();
             }
