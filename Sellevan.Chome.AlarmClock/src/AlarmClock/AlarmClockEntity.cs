@@ -1391,7 +1391,7 @@ namespace Sellevan.Chome.AlarmClock
                     // A timer length is clamped to 0..86399 seconds (00:00:00 to 23:59:59) and
                     // does not wrap. For example, 23:59:30 plus 60 seconds stays at 23:59:59, and
                     // 00:00:03 minus 5 becomes 0.
-                    int total = Math.Max(0, Math.Min(86399, timer.TotalSeconds + seconds));
+                    int total = Math.Max(0, Math.Min(ClockEditor.MaxDurationSeconds, timer.TotalSeconds + seconds));
                     return e.UpdateTimer(id, new TimerChange { Hours = total / 3600, Minutes = (total % 3600) / 60, Seconds = total % 60 });
                 }, false);
             });
@@ -1794,7 +1794,7 @@ namespace Sellevan.Chome.AlarmClock
                 delegate(IDictionary<string, DriverEntityValue> args) { EditTimer(new TimerChange { Label = PanelValues.ReadString(args) }); });
 
             // Alarm event toggles and naming.
-            for (int number = 1; number <= 10; number++)
+            for (int number = 1; number <= ClockEditor.EventCount; number++)
             {
                 // A for-loop variable is shared by every closure, so each pass copies it into n.
                 int n = number;
@@ -1886,7 +1886,7 @@ namespace Sellevan.Chome.AlarmClock
             {
                 EditTargetActions(a => { a.ChimeId = null; a.ChimeName = null; });
             });
-            for (int index = 1; index <= 10; index++)
+            for (int index = 1; index <= ClockEditor.MaxChimeId; index++)
             {
                 // Copied for the same reason as n: the loop variable is shared by the closures.
                 int chimeId = index;
@@ -2083,7 +2083,7 @@ namespace Sellevan.Chome.AlarmClock
             }
             // The tick runs every second, so a gap of more than 30 seconds means roughly 30 missed
             // ticks. GetStatus uses the same 30-second limit.
-            if (tick == null || (utcNow - tick.Value).TotalSeconds > 30)
+            if (tick == null || (utcNow - tick.Value).TotalSeconds > TroubleshootEvaluator.StalledTickSeconds)
             {
                 report.Warnings.Add("The scheduler is not ticking.");
             }
@@ -2125,7 +2125,7 @@ namespace Sellevan.Chome.AlarmClock
                 TimeZone = ZoneName,
                 ProcessorTime = LocalText(utcNow),
                 ProcessorTimeUtc = Stamp(utcNow),
-                ClockRunning = tick != null && (utcNow - tick.Value).TotalSeconds <= 30,
+                ClockRunning = tick != null && (utcNow - tick.Value).TotalSeconds <= TroubleshootEvaluator.StalledTickSeconds,
                 LastTickUtc = Stamp(tick),
                 ProcessorApiReachable = _scenes.Available,
                 ProcessorApiError = _scenes.LastError,

@@ -23,7 +23,7 @@ namespace Sellevan.Chome.AlarmClock.Scheduling
         public StateStore(string instanceId, ILog log)
         {
             _folder = Metadata.StateFolder(instanceId);
-            _path = _folder + "/state.json";
+            _path = _folder + "/" + Metadata.StateFileName;
             _log = log;
         }
 
