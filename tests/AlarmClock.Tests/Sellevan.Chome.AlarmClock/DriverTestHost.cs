@@ -29,7 +29,7 @@ namespace AlarmClock.Tests.Sellevan.Chome.AlarmClock
 
         public DriverTestHost()
         {
-            _dataFolder = Path.Combine(Path.GetTempPath(), "p013-" + DriverId);
+            _dataFolder = Path.Combine(Path.GetTempPath(), "alarmclock-" + DriverId);
             Start();
         }
 
