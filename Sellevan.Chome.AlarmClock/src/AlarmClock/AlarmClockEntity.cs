@@ -714,9 +714,8 @@ namespace Sellevan.Chome.AlarmClock
 
             // Run on a worker so a slow scene call or a slow speaker never holds up the
             // next tick.
-            foreach (Due due in fired)
+            foreach (Due item in fired)
             {
-                Due item = due;
                 // Each due item runs on its own task, so several items that are due together can
                 // run at the same time and in any order.
                 Task.Run(delegate { Safely("run " + item.Title, delegate { RunActions(item, KindOf(item)); }); });
@@ -1717,9 +1716,8 @@ namespace Sellevan.Chome.AlarmClock
             // Stale commands are removed before new ones are added. A command that already exists
             // is kept as it is.
             List<string> stale = _itemCommands.Where(c => !wanted.ContainsKey(c)).ToList();
-            foreach (string command in stale)
+            foreach (string id in stale)
             {
-                string id = command;
                 Safely("remove panel command " + id, delegate { RemoveCommand(id); });
                 _itemCommands.Remove(id);
             }
