@@ -28,7 +28,7 @@ namespace AlarmClock.Tests.Sellevan.LicenceMicroService
         public ProductWrapperComponentTests()
         {
             Loopback.SetPort();
-            _cws = new CwsController("p002" + Guid.NewGuid().ToString("N"), _log);
+            _cws = new CwsController("test" + Guid.NewGuid().ToString("N"), _log);
             var client = new LicencingServerClient(new RefusingLicenceServer(), "http://licence.invalid/", _log,
                 new SqliteLicenceClientDbFactory(new SqliteInstanceCreator(Path.Combine(_dir, "licence.db"))), "DOMAIN1", "SKU1");
             new ProductWrapperComponent("inst1", "comp1", client, _cws, new RefusingLicenceServer(), _log,
